@@ -15,7 +15,6 @@ namespace LorsaTro.SerialHelper.Tests
         public SerialPortInfo[] Details = new SerialPortInfo[0];
         public Exception StartError;
         public Exception DetailsError;
-        public int NameCalls;
         public int DetailCalls;
 
         public event Action Changed;
@@ -27,7 +26,6 @@ namespace LorsaTro.SerialHelper.Tests
 
         public string[] GetPortNames()
         {
-            Interlocked.Increment(ref NameCalls);
             return Names;
         }
 
