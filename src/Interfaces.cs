@@ -1,6 +1,4 @@
 using System;
-using System.IO.Ports;
-using Microsoft.Win32.SafeHandles;
 
 namespace LorsaTro.SerialHelper
 {
