@@ -37,8 +37,8 @@ namespace LorsaTro.SerialHelper
             };
         }
 
-        public event System.Action<ISerialConnection> DataReceived;
-        public event System.Action<ISerialConnection, string> ErrorReceived;
+        public event Action<ISerialConnection> DataReceived;
+        public event Action<ISerialConnection, string> ErrorReceived;
         public string PortName { get { return _port.PortName; } }
         public bool IsOpen { get { return _port.IsOpen; } }
         public int BytesToRead { get { return _port.BytesToRead; } }

@@ -29,7 +29,7 @@ namespace LorsaTro.SerialHelper
         [DllImport("cfgmgr32.dll", EntryPoint = "CM_Get_DevNode_Registry_PropertyW", CharSet = CharSet.Unicode)]
         private static extern uint CM_Get_DevNode_Registry_Property(uint node, uint property, out uint type, out uint value, ref uint length, uint flags);
 
-        public event System.Action Changed;
+        public event Action Changed;
 
         public void Start()
         {
@@ -54,9 +54,9 @@ namespace LorsaTro.SerialHelper
             return SerialPort.GetPortNames()
                 .Where(value => Regex.IsMatch(value, "^COM\\d+$", RegexOptions.IgnoreCase))
                 .Select(value => value.ToUpperInvariant())
-                .Distinct(System.StringComparer.OrdinalIgnoreCase)
+                .Distinct(StringComparer.OrdinalIgnoreCase)
                 .OrderBy(value => GetPortNumber(value))
-                .ThenBy(value => value, System.StringComparer.OrdinalIgnoreCase)
+                .ThenBy(value => value, StringComparer.OrdinalIgnoreCase)
                 .ToArray();
         }
 
@@ -74,18 +74,18 @@ namespace LorsaTro.SerialHelper
         {
             // Names must be unique ignoring case, or ToDictionary throws. Each entry starts with
             // only Port and Name set, so ports that WMI does not report are still returned.
-            var ports = names.ToDictionary(name => name, name => new SerialPortInfo { Port = name, Name = name }, System.StringComparer.OrdinalIgnoreCase);
+            var ports = names.ToDictionary(name => name, name => new SerialPortInfo { Port = name, Name = name }, StringComparer.OrdinalIgnoreCase);
             if (ports.Count == 0)
                 return new SerialPortInfo[0];
 
             using (var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT Name, PNPDeviceID, ConfigManagerErrorCode FROM Win32_PnPEntity WHERE Name LIKE '%(COM%'"))
             {
-                searcher.Options.Timeout = System.TimeSpan.FromSeconds(3);
+                searcher.Options.Timeout = TimeSpan.FromSeconds(3);
                 using (var objects = searcher.Get())
                     foreach (ManagementObject item in objects)
                         using (item)
                         {
-                            var name = System.Convert.ToString(item["Name"], CultureInfo.InvariantCulture);
+                            var name = Convert.ToString(item["Name"], CultureInfo.InvariantCulture);
                             // The port must end the display name: "USB Serial Device (COM4)" gives
                             // COM4.
                             var match = Regex.Match(name ?? string.Empty, "\\((COM\\d+)\\)\\s*$", RegexOptions.IgnoreCase);
@@ -96,11 +96,11 @@ namespace LorsaTro.SerialHelper
                             var errorCode = item["ConfigManagerErrorCode"];
                             // A device reporting a Configuration Manager error keeps its
                             // placeholder details.
-                            if (errorCode != null && System.Convert.ToInt32(errorCode, CultureInfo.InvariantCulture) != 0)
+                            if (errorCode != null && Convert.ToInt32(errorCode, CultureInfo.InvariantCulture) != 0)
                                 continue;
 
                             info.Name = name;
-                            info.InstanceId = System.Convert.ToString(item["PNPDeviceID"], CultureInfo.InvariantCulture);
+                            info.InstanceId = Convert.ToString(item["PNPDeviceID"], CultureInfo.InvariantCulture);
                             FillUsbIdentifiers(info, info.InstanceId);
                             FillReliableIdentity(info);
                         }
@@ -141,7 +141,7 @@ namespace LorsaTro.SerialHelper
                 if (CM_Get_Device_ID(node, instanceId, instanceId.Capacity, 0) != 0)
                     return;
                 var deviceId = instanceId.ToString();
-                if (deviceId.StartsWith("USB\\", System.StringComparison.OrdinalIgnoreCase))
+                if (deviceId.StartsWith("USB\\", StringComparison.OrdinalIgnoreCase))
                 {
                     var candidate = new SerialPortInfo();
                     FillUsbIdentifiers(candidate, deviceId);
@@ -180,7 +180,7 @@ namespace LorsaTro.SerialHelper
         /// </summary>
         internal static void ApplyReliableUsbIdentity(SerialPortInfo info, string original, string usbId, bool unique, string usbInterface)
         {
-            if (!unique || !original.StartsWith("USB\\", System.StringComparison.OrdinalIgnoreCase))
+            if (!unique || !original.StartsWith("USB\\", StringComparison.OrdinalIgnoreCase))
                 return;
 
             // A last segment containing '&' never matches. Interface nodes fail here too, so the
