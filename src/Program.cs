@@ -64,7 +64,6 @@ namespace LorsaTro.SerialHelper
 
         internal ProtocolHost(IPortDiscovery discovery, Func<string, int, ISerialConnection> createPort, Action<object> output)
         {
-            _json.MaxJsonLength = 4 * 1024 * 1024;
             _discovery = discovery;
             _createPort = createPort;
             _output = output;
