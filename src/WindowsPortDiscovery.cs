@@ -154,13 +154,13 @@ namespace LorsaTro.SerialHelper
                     if (interfaceMatch.Success && usbInterface == null)
                         usbInterface = interfaceMatch.Groups[1].Value.ToUpperInvariant();
 
-                    uint ignoredType;
+                    uint valueType;
                     uint uniqueFlags = 0;
                     uint uniqueLength = sizeof(uint);
                     // This counts as unique only if the capabilities read succeeds, its value type
                     // is 4 and the unique-serial bit is set.
-                    var unique = CM_Get_DevNode_Registry_Property(node, capabilitiesProperty, out ignoredType, out uniqueFlags, ref uniqueLength, 0) == 0
-                        && ignoredType == 4
+                    var unique = CM_Get_DevNode_Registry_Property(node, capabilitiesProperty, out valueType, out uniqueFlags, ref uniqueLength, 0) == 0
+                        && valueType == 4
                         && (uniqueFlags & serialNumberUniqueMask) != 0;
                     ApplyReliableUsbIdentity(info, original, deviceId, unique, usbInterface);
                     if (info.Identity != null)
